@@ -1,0 +1,9 @@
+namespace Megalith.Meta
+{
+    /// <summary>
+    /// A quick fix offered with a message
+    /// </summary>
+    public interface IQuickFixAction
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Megalith.Model
+{
+    /// <summary>
+    /// Marks a model entity
+    /// </summary>
+    public interface IEntity
+    {
+    }
+}
