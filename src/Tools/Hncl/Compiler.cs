@@ -351,8 +351,7 @@ namespace Megalith.Tools.Hncl
 
                     case '\n':
                         counter++;
-                        // line counts newline characters from 0, so an error on the first line
-                        // reports 0.
+                        // line counts from 1, so an error on the first line reports 1.
                         line++;
                         break;
 
@@ -576,9 +575,8 @@ namespace Megalith.Tools.Hncl
                             }
                             else
                             {
-                                // s2[2] is the second character after '?', so a one-character name
-                                // such as "?a" throws here.
-                                if (s2[2] == '*' && s2[s2.Length - 1] == '*')
+                                // s2[1] is the first character after '?': "?*x*" is a global.
+                                if (s2[1] == '*' && s2[s2.Length - 1] == '*')
                                     lex.param = 67;
                                 else
                                     lex.param = 52;
@@ -651,9 +649,9 @@ namespace Megalith.Tools.Hncl
         public int Parse()
         {
             counter = 0;
-            // line restarts at 0 here, but ParseM keeps counting from where the failed parse
+            // line restarts at 1 here, but ParseM keeps counting from where the failed parse
             // stopped.
-            line = 0;
+            line = 1;
             Stack1.Clear();
             // State 0 is the start state and stays at the bottom of the stack for the whole parse.
             Stack1.Push(0);

@@ -29,6 +29,7 @@ namespace Megalith.Tools.Hncl
         /// </summary>
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // The grammar files are looked up next to the executable, not in the working
             // directory.
             var executionpath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
@@ -70,9 +71,8 @@ namespace Megalith.Tools.Hncl
                 {
                     Console.WriteLine("[OK] Writing object file {0}", outfile);
 
-                    // OpenWrite does not truncate, so a shorter output leaves trailing bytes from
-                    // an older, longer file.
-                    using (BinaryWriter f = new BinaryWriter(File.OpenWrite(outfile)))
+                    // The object file is written anew, so no tail of an older, longer file stays.
+                    using (BinaryWriter f = new BinaryWriter(File.Create(outfile)))
                     {
                         // Layout: rule count, then each rule index as a 32-bit int.
                         f.Write(FRules.Count);
