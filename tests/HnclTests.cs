@@ -63,6 +63,7 @@ namespace Megalith.Tests
             Assert.Equal(new[] { 69, 79, 15, 9, 10, 37, 33, 31, 25, 69, 79, 37, 31, 25, 2, 1, 1, 0 }, rules);
             Assert.Equal(new[] { "u", "t", "n" }, ids);
             Assert.Equal(new[] { "second", "first" }, strings);
+            Assert.False(File.Exists(Path.Combine(dir, "a.href")));
         }
 
         [Fact]
@@ -80,6 +81,38 @@ namespace Megalith.Tests
             var output = Hncl(Write("v.hnc", "(global ?*g* = 1)\n(rule r (f (a ?x) (b $?y) (c ?) (d $?) (e ?*g*)) => print('c');)\n"), Path.Combine(dir, "v.object"));
             Assert.DoesNotContain("[ERROR]", output);
             Assert.Contains("99", ReadObject(Path.Combine(dir, "v.object")).Ids);
+        }
+
+        [Fact]
+        public void TypedefWritesItsAliasAndLaterUsesReadAsTheType()
+        {
+            Hncl(Write("base.hnc", "(typedef uint16 qty)\n(template t n : qty;)\n"), Path.Combine(dir, "base.object"));
+            Assert.Equal("qty\0uint16\0", File.ReadAllText(Path.Combine(dir, "base.href")));
+            Assert.Equal(new[] { 16, 9, 8, 6, 80, 16, 9, 10, 37, 33, 31, 25, 2, 1, 1, 0 }, ReadObject(Path.Combine(dir, "base.object")).Rules);
+        }
+
+        [Fact]
+        public void ImportFindsAliasesInTheOutputFolderOrTheReferenceRoot()
+        {
+            Hncl(Write("base.hnc", "(typedef uint16 qty)\n"), Path.Combine(dir, "base.object"));
+            var shop = Write("shop.hnc", "(import base)\n(template o n : qty;)\n");
+            var expected = new[] { 155, 5, 80, 16, 9, 10, 37, 33, 31, 25, 2, 1, 1, 0 };
+
+            Assert.DoesNotContain("[FATAL]", Hncl(shop, Path.Combine(dir, "shop.object")));
+            Assert.Equal(expected, ReadObject(Path.Combine(dir, "shop.object")).Rules);
+
+            var other = Path.Combine(dir, "rules", "shop.object");
+            Directory.CreateDirectory(Path.GetDirectoryName(other));
+            Assert.DoesNotContain("[FATAL]", Hncl(shop, other, dir));
+            Assert.Equal(expected, ReadObject(other).Rules);
+        }
+
+        [Fact]
+        public void MissingImportIsReportedAndCompilingGoesOn()
+        {
+            var output = Hncl(Write("m.hnc", "(import nowhere)\n(namespace x)\n"), Path.Combine(dir, "m.object"));
+            Assert.Matches(@"\[FATAL\] .*nowhere\.href not found", output);
+            Assert.Equal(new[] { "x", "nowhere" }, ReadObject(Path.Combine(dir, "m.object")).Ids);
         }
 
         [Fact]

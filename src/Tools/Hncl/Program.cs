@@ -44,12 +44,12 @@ namespace Megalith.Tools.Hncl
             // ".object" in the name it equals outfile and overwrites it.
             string fer = outfile.Replace(".object", ".href");
 
+            // The output directory is always an import root; a third argument adds a reference
+            // root, searched first.
+            FOutputRoot = Path.GetDirectoryName(Path.GetFullPath(outfile));
             if (args.Length > 2)
             {
                 FReferencesRoot = args[2];
-                // The import roots are set only when a third argument is given; without it, an
-                // import combines null roots into the path.
-                FOutputRoot = Path.GetDirectoryName(outfile);
             }
 
             // compile 
