@@ -49,10 +49,10 @@ namespace Megalith.Tools.HnclTables
                 }
                 foreach (var item in states[i])
                 {
-                    var (rule, dot) = (item >> 8, item & 255);
-                    var r = FRules[rule];
-                    if (dot < r.Body.Length)
+                    if (After(item) != 0)
                         continue;
+                    var rule = item >> 8;
+                    var r = FRules[rule];
                     if (r.Left == 0)
                         SetAction(actions[i], i, end, (3, 0));
                     else
@@ -138,10 +138,9 @@ namespace Megalith.Tools.HnclTables
             for (var i = 0; i < states.Count; ++i)
             {
                 var next = new Dictionary<int, int>();
-                var symbols = states[i].Where(x => (x & 255) < FRules[x >> 8].Body.Length).Select(x => FRules[x >> 8].Body[x & 255]).Distinct();
-                foreach (var s in symbols.ToList())
+                foreach (var s in states[i].Select(After).Where(s => s != 0).Distinct().ToList())
                 {
-                    var target = Closure(states[i].Where(x => (x & 255) < FRules[x >> 8].Body.Length && FRules[x >> 8].Body[x & 255] == s).Select(x => x + 1));
+                    var target = Closure(states[i].Where(x => After(x) == s).Select(x => x + 1));
                     var key = string.Join(",", target);
                     if (!index.TryGetValue(key, out int n))
                     {
@@ -156,18 +155,26 @@ namespace Megalith.Tools.HnclTables
             return states;
         }
 
+        /// <summary>
+        /// The symbol after the item's dot, or 0 when the dot stands at the end
+        /// </summary>
+        private static int After(int item)
+        {
+            var body = FRules[item >> 8].Body;
+            return (item & 255) < body.Length ? body[item & 255] : 0;
+        }
+
         private static SortedSet<int> Closure(IEnumerable<int> kernel)
         {
             var set = new SortedSet<int>(kernel);
             var work = new Stack<int>(set);
             while (work.Count > 0)
             {
-                var x = work.Pop();
-                var body = FRules[x >> 8].Body;
-                if ((x & 255) >= body.Length || body[x & 255] > 0)
+                var s = After(work.Pop());
+                if (s >= 0)
                     continue;
                 for (var r = 0; r < FRules.Count; ++r)
-                    if (FRules[r].Left == -body[x & 255] && set.Add(r << 8))
+                    if (FRules[r].Left == -s && set.Add(r << 8))
                         work.Push(r << 8);
             }
             return set;
