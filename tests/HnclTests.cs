@@ -31,8 +31,12 @@ namespace Megalith.Tests
             foreach (var a in args)
                 start.ArgumentList.Add(a);
             using var p = Process.Start(start);
+            if (!p.WaitForExit(60000))
+            {
+                p.Kill();
+                Assert.Fail("hncl did not finish");
+            }
             var output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
             Assert.True(p.ExitCode == 0, output);
             return output;
         }
@@ -78,7 +82,7 @@ namespace Megalith.Tests
         [Fact]
         public void VariablesWildcardsGlobalsAndCharsLexToTheirCodes()
         {
-            var output = Hncl(Write("v.hnc", "(global ?*g* = 1)\n(rule r (f (a ?x) (b $?y) (c ?) (d $?) (e ?*g*)) => print('c');)\n"), Path.Combine(dir, "v.object"));
+            var output = Hncl(Write("v.hnc", "(global ?*g* = 1)\n(rule r (f (a ?x) (b $?y) (c $ ?) (d $?) (e ?*g*)) => print('c');)\n"), Path.Combine(dir, "v.object"));
             Assert.DoesNotContain("[ERROR]", output);
             Assert.Contains("99", ReadObject(Path.Combine(dir, "v.object")).Ids);
         }

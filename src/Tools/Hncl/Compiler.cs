@@ -473,9 +473,9 @@ namespace Megalith.Tools.Hncl
                         }
                         return;
                     case '-':
-                        // Looks back rather than ahead: a '-' right after '<' produces "<-" and
-                        // takes only one character. At counter 0 the index -1 throws.
-                        if (source[counter - 1] == '<')
+                        // Looks back rather than ahead: a '-' right after a '<' that is not part
+                        // of "<<" produces "<-" and takes only one character.
+                        if (counter > 1 && source[counter - 1] == '<' && source[counter - 2] != '<')
                         {
                             DetectLexemeCode("<-", cd_symbol); ++counter;
                         }
@@ -588,7 +588,7 @@ namespace Megalith.Tools.Hncl
                     case '$':
                         // A '$' not followed by '?' hits break and is skipped without producing a
                         // token.
-                        if (source[counter + 1] == '?')
+                        if (counter + 1 < length && source[counter + 1] == '?')
                         {
                             counter++;
                             counter++;
@@ -610,6 +610,7 @@ namespace Megalith.Tools.Hncl
                         }
                         // A lone '$' is dropped silently, and scanning continues with the next
                         // character.
+                        counter++;
                         break;
                     default:
                         string first = "";
@@ -727,10 +728,11 @@ namespace Megalith.Tools.Hncl
         public int ParseM()
         {
             // Recovery keeps counter and line and restarts from state 0 at the next '('; Stack2 is
-            // not cleared.
+            // not cleared. Identifiers and strings of the failed form are dropped.
             Stack1.Clear();
             Stack1.Push(0);
             Identy.Clear();
+            FStringConsts.Clear();
             // Skips ahead to the next '(' while counting newlines, so later errors report the
             // right line.
             while (counter < length && source[counter] != '(')
