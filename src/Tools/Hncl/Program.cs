@@ -40,13 +40,13 @@ namespace Megalith.Tools.Hncl
             // At least two arguments are required; fewer throws before anything is compiled.
             string infile = args[0]; 
             string outfile = args[1];
-            // The alias file sits next to the object file: "a.object" becomes "a.href". With no
-            // ".object" in the name it equals outfile and overwrites it.
-            string fer = outfile.Replace(".object", ".href");
+            // The alias file sits next to the object file: "a.object" becomes "a.href", and so
+            // does "a" or "a.obj".
+            string fer = Path.ChangeExtension(outfile, ".href");
 
-            // The output directory is always an import root; a third argument adds a reference
-            // root, searched first.
-            FOutputRoot = Path.GetDirectoryName(Path.GetFullPath(outfile));
+            // The output directory is always an import root; a third argument names a reference
+            // root, searched first, in its place.
+            FReferencesRoot = FOutputRoot = Path.GetDirectoryName(Path.GetFullPath(outfile));
             if (args.Length > 2)
             {
                 FReferencesRoot = args[2];
