@@ -31,12 +31,13 @@ namespace Megalith.Tests
             foreach (var a in args)
                 start.ArgumentList.Add(a);
             using var p = Process.Start(start);
+            var reading = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(60000))
             {
                 p.Kill();
                 Assert.Fail("hncl did not finish");
             }
-            var output = p.StandardOutput.ReadToEnd();
+            var output = reading.Result;
             Assert.True(p.ExitCode == 0, output);
             return output;
         }
