@@ -29,7 +29,7 @@ namespace Megalith.Tools.Hncl
         /// Terminal code 2 is the identifier slot; the lexer sets lex.param to 2 for identifiers,
         /// and CountIds looks for this code.
         /// </summary>
-        private const int cd_identy = 2;   // identifier
+        private const int cd_identifier = 2;   // identifier
         private const int cd_charconst = 3;   // char const 
         private const int cd_intconst = 4;   // integer const
         private const int cd_floatconst = 5;   // float const
@@ -152,7 +152,7 @@ namespace Megalith.Tools.Hncl
         {
             // Only the set typecode and param are updated; any other lexeme state keeps its
             // earlier value.
-            if (stdhash.TryGetValue(szToken, out int param))
+            if (terminalCodes.TryGetValue(szToken, out int param))
             {
                 lex.typecode = typecode;
                 lex.param = param;
@@ -171,17 +171,17 @@ namespace Megalith.Tools.Hncl
         /// <summary>
         /// Register new typedef alias
         /// </summary>
-        /// <param name="a">Alias</param>
-        /// <param name="b">Type</param>
-        public void Register(string a, string b)
+        /// <param name="alias">Alias</param>
+        /// <param name="type">Type</param>
+        public void Register(string alias, string type)
         {
 
             // Dictionary.Add throws on a duplicate alias, so the same alias cannot be declared
             // twice, including one already imported.
-            typedefs.Add(a, b);
-            // localt holds only aliases declared in this module, so the written reflection file
-            // never repeats imported aliases.
-            localt.Add(a, b);
+            typedefs.Add(alias, type);
+            // localTypedefs holds only aliases declared in this module, so the written reflection
+            // file never repeats imported aliases.
+            localTypedefs.Add(alias, type);
         }
 
         /// <summary>
@@ -191,8 +191,8 @@ namespace Megalith.Tools.Hncl
         private string Translate(string x)
         {
             // A single lookup: an alias pointing to another alias is not resolved further.
-            if (typedefs.TryGetValue(x, out string fine))
-                return fine;
+            if (typedefs.TryGetValue(x, out string type))
+                return type;
             else
                 return x;
         }
@@ -203,16 +203,16 @@ namespace Megalith.Tools.Hncl
         /// <summary>
         /// Init parser from grammar file
         /// </summary>
-        /// <param name="fn">Path to parser tables</param>
-        /// <param name="fn1">Path to rules file</param>
-        public void LoadGrammar(string fn, string fn1)
+        /// <param name="tablesFile">Path to parser tables</param>
+        /// <param name="rulesFile">Path to rules file</param>
+        public void LoadGrammar(string tablesFile, string rulesFile)
         {
             // These empty lists stay in place if the magic check fails, and the parser then faults
             // on its first table access.
             goto_table = new List<List<int>>();
             action_table = new List<List<XActionCell>>();
 
-            using (var f = new BinaryReader(File.OpenRead(fn)))
+            using (var f = new BinaryReader(File.OpenRead(tablesFile)))
             {
                 // check file magic - 7 bytes
                 string magic = "I000007"; var b = f.ReadBytes(7);
@@ -225,7 +225,7 @@ namespace Megalith.Tools.Hncl
                         var s = Encoding.GetEncoding(1251).GetString(f.ReadBytes(f.ReadInt16()));
                         // Terminal codes are 1-based: the first name maps to 1, matching
                         // DigitalProcessor numbering. A repeated name throws on Add.
-                        stdhash.Add(s, i + 1);
+                        terminalCodes.Add(s, i + 1);
                     }
                     // block of nonterminals
                     ntermcnt = f.ReadInt16();
@@ -283,7 +283,7 @@ namespace Megalith.Tools.Hncl
 
             // The rules file is loaded even when the table magic check fails; its bool result is
             // ignored.
-            digital_processor.LoadFromFile(fn1);
+            digital_processor.LoadFromFile(rulesFile);
 
         }
 
@@ -538,7 +538,7 @@ namespace Megalith.Tools.Hncl
                         counter++;
                         // typecode is left unchanged from the previous lexeme.
                         lex.param = 2;
-                        Identy.Push(((int)s[0]).ToString());
+                        Identifiers.Push(((int)s[0]).ToString());
                         return;
 
                     case '*':
@@ -569,7 +569,7 @@ namespace Megalith.Tools.Hncl
                         while (counter < length && source[counter] != ' ' && source[counter] != '\t' && source[counter] != '(' && source[counter] != ')' && source[counter] != '\n' && source[counter] != '\0') { s2 += source[counter]; counter++; }
                         if (pos1 != counter)
                         {
-                            if (stdhash.TryGetValue(s2, out int r))
+                            if (terminalCodes.TryGetValue(s2, out int r))
                             {
                                 lex.param = r;
                             }
@@ -629,12 +629,12 @@ namespace Megalith.Tools.Hncl
                         // built-in type name is lexed as that keyword.
                         first = Translate(first);
                         lex.typecode = cd_keyword;
-                        if (stdhash.TryGetValue(first, out int i)) lex.param = i;
+                        if (terminalCodes.TryGetValue(first, out int i)) lex.param = i;
                         else
                         {
                             // Any word not in the terminal table is an identifier; its text is
                             // pushed for Compiler_FireRule to pop.
-                            lex.param = 2; Identy.Push(first.Trim());
+                            lex.param = 2; Identifiers.Push(first.Trim());
                         }
                         return;
                 }
@@ -653,17 +653,17 @@ namespace Megalith.Tools.Hncl
             // line restarts at 1 here, but ParseM keeps counting from where the failed parse
             // stopped.
             line = 1;
-            Stack1.Clear();
+            StateStack.Clear();
             // State 0 is the start state and stays at the bottom of the stack for the whole parse.
-            Stack1.Push(0);
-            // Identifiers left by an earlier parse are dropped, but Stack2 and FStringConsts are
-            // kept.
-            Identy.Clear();
+            StateStack.Push(0);
+            // Identifiers left by an earlier parse are dropped, but SymbolStack and FStringConsts
+            // are kept.
+            Identifiers.Clear();
             GetLexeme();
             while (true)
             {
                 int f = lex.param;
-                int back = Stack1.Peek();
+                int back = StateStack.Peek();
                 // Token codes are 1-based, so column f - 1; with f equal to termcnt + 1, the end
                 // marker uses the last column.
                 switch (action_table[back][f - 1].code)
@@ -672,10 +672,10 @@ namespace Megalith.Tools.Hncl
                     case at_shift: XCoder rp = new XCoder();
                         rp.Typecode = cd_term;
                         rp.Code = f;
-                        Stack2.Push(rp);
+                        SymbolStack.Push(rp);
 
                         XActionCell item = action_table[back][f - 1];
-                        Stack1.Push(item.param);
+                        StateStack.Push(item.param);
                         GetLexeme();
                         break;
 
@@ -692,19 +692,19 @@ namespace Megalith.Tools.Hncl
                             {
                                 // Both stacks are popped together, one entry per symbol on the
                                 // rule's right side, so they stay the same depth.
-                                Stack1.Pop(); Stack2.Pop();
+                                StateStack.Pop(); SymbolStack.Pop();
                             }
 
-                            int back1 = Stack1.Peek();
+                            int back1 = StateStack.Peek();
                             XCoder x2 = new XCoder();
                             // 1 marks a nonterminal (cd_nterm), matching DRule Typecode values.
                             x2.Typecode = 1;
                             x2.Code = x.Left;
-                            Stack2.Push(x2);
+                            SymbolStack.Push(x2);
 
                             // The goto column is the nonterminal code minus 1; a -1 entry is
                             // pushed unchecked and causes a fault on the next lookup.
-                            int w = goto_table[back1][x2.Code - 1]; Stack1.Push(w);
+                            int w = goto_table[back1][x2.Code - 1]; StateStack.Push(w);
                         }
                         else
                             return parse_grammarerror;
@@ -727,11 +727,11 @@ namespace Megalith.Tools.Hncl
         /// </summary>
         public int ParseM()
         {
-            // Recovery keeps counter and line and restarts from state 0 at the next '('; Stack2 is
-            // not cleared. Identifiers and strings of the failed form are dropped.
-            Stack1.Clear();
-            Stack1.Push(0);
-            Identy.Clear();
+            // Recovery keeps counter and line and restarts from state 0 at the next '(';
+            // SymbolStack is not cleared. Identifiers and strings of the failed form are dropped.
+            StateStack.Clear();
+            StateStack.Push(0);
+            Identifiers.Clear();
             FStringConsts.Clear();
             // Skips ahead to the next '(' while counting newlines, so later errors report the
             // right line.
@@ -753,7 +753,7 @@ namespace Megalith.Tools.Hncl
             while (true)
             {
                 int f = lex.param;
-                int back = Stack1.Peek();
+                int back = StateStack.Peek();
                 switch (action_table[back][f - 1].code)
                 {
                     // Shift
@@ -761,10 +761,10 @@ namespace Megalith.Tools.Hncl
                         XCoder rp = new XCoder();
                         rp.Typecode = cd_term;
                         rp.Code = f;
-                        Stack2.Push(rp);
+                        SymbolStack.Push(rp);
 
                         XActionCell item = action_table[back][f - 1];
-                        Stack1.Push(item.param);
+                        StateStack.Push(item.param);
                         GetLexeme();
                         break;
 
@@ -778,16 +778,16 @@ namespace Megalith.Tools.Hncl
 
                             for (var i = 0; i < x.Count; ++i)
                             {
-                                Stack1.Pop(); Stack2.Pop();
+                                StateStack.Pop(); SymbolStack.Pop();
                             }
 
-                            int back1 = Stack1.Peek();
+                            int back1 = StateStack.Peek();
                             XCoder x2 = new XCoder();
                             x2.Typecode = 1;
                             x2.Code = x.Left;
-                            Stack2.Push(x2);
+                            SymbolStack.Push(x2);
 
-                            int w = goto_table[back1][x2.Code - 1]; Stack1.Push(w);
+                            int w = goto_table[back1][x2.Code - 1]; StateStack.Push(w);
                         }
                         else
                             return parse_grammarerror;
@@ -812,7 +812,7 @@ namespace Megalith.Tools.Hncl
         /// Reads bytes up to a NUL terminator and discards the terminator; the bytes are decoded as
         /// Windows-1251.
         /// </summary>
-        static string SelectString(BinaryReader r)
+        static string ReadString(BinaryReader r)
         {
             List<byte> bytes = new List<byte>();
 
@@ -840,8 +840,8 @@ namespace Megalith.Tools.Hncl
                 // of file.
                 while (f.PeekChar() != -1)
                 {
-                    string a = SelectString(f);
-                    string b = SelectString(f);
+                    string a = ReadString(f);
+                    string b = ReadString(f);
                     Console.WriteLine("{0} -> {1}", a, b);
                     // An alias already known, local or from an earlier import, makes Add throw.
                     typedefs.Add(a, b);
@@ -852,7 +852,7 @@ namespace Megalith.Tools.Hncl
         static void WriteString(BinaryWriter f, string s)
         {
             // Each string is written as Windows-1251 bytes followed by one NUL, the format
-            // SelectString reads.
+            // ReadString reads.
             var bytes = Encoding.GetEncoding(1251).GetBytes(s);
             f.Write(bytes);
             f.Write((byte)0);
@@ -865,11 +865,11 @@ namespace Megalith.Tools.Hncl
         {
             // No file is created when this module declares no aliases, so an importer that needs
             // one reports it not found.
-            if (localt.Count > 0)
+            if (localTypedefs.Count > 0)
             {
                 using (BinaryWriter f = new BinaryWriter(File.Create(s)))
                 {
-                    foreach (var v in localt)
+                    foreach (var v in localTypedefs)
                     {
                         WriteString(f, v.Key);
                         WriteString(f, v.Value);
@@ -919,9 +919,9 @@ namespace Megalith.Tools.Hncl
         {
             // LIFO: identifiers come back newest first. An empty stack gives an empty string
             // rather than throwing.
-            if (Identy.Count > 0)
+            if (Identifiers.Count > 0)
             {
-                return Identy.Pop();
+                return Identifiers.Pop();
             }
             else
                 return string.Empty;
@@ -954,18 +954,18 @@ namespace Megalith.Tools.Hncl
         /// <summary>
         /// Maps terminal names to 1-based codes, filled by LoadGrammar.
         /// </summary>
-        private Dictionary<string, int> stdhash = new Dictionary<string, int>();
+        private Dictionary<string, int> terminalCodes = new Dictionary<string, int>();
         /// <summary>
         /// All known aliases, local and imported; Translate reads from here.
         /// </summary>
         private Dictionary<string, string> typedefs = new Dictionary<string, string>();
-        private Dictionary<string, string> localt = new Dictionary<string, string>();
+        private Dictionary<string, string> localTypedefs = new Dictionary<string, string>();
         private int counter = 0;
         private int line = 0;
         private int length = 0;
-        private Stack<int> Stack1 = new Stack<int>();
-        private Stack<XCoder> Stack2 = new Stack<XCoder>();
-        private Stack<string> Identy = new Stack<string>();
+        private Stack<int> StateStack = new Stack<int>();
+        private Stack<XCoder> SymbolStack = new Stack<XCoder>();
+        private Stack<string> Identifiers = new Stack<string>();
         private readonly List<string> FStringConsts = new List<string>();
         
         #endregion

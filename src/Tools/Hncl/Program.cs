@@ -20,7 +20,7 @@ namespace Megalith.Tools.Hncl
         /// Indexes of reduced rules, in reduce order, written to the object file.
         /// </summary>
         private static readonly List<int> FRules = new List<int>();
-        private static readonly List<string> FStack = new List<string>();
+        private static readonly List<string> FIdentifiers = new List<string>();
         private static readonly List<string> FStrings = new List<string>();
         private static readonly Compiler FCompiler = new Compiler();
 
@@ -42,7 +42,7 @@ namespace Megalith.Tools.Hncl
             string outfile = args[1];
             // The alias file sits next to the object file: "a.object" becomes "a.href", and so
             // does "a" or "a.obj".
-            string fer = Path.ChangeExtension(outfile, ".href");
+            string hrefFile = Path.ChangeExtension(outfile, ".href");
 
             // The output directory is always an import root; a third argument names a reference
             // root, searched first, in its place.
@@ -79,15 +79,15 @@ namespace Megalith.Tools.Hncl
                         for (int i = 0; i < FRules.Count; ++i)
                             f.Write(FRules[i]);
 
-                        f.Write(FStack.Count);
-                        for (int i = 0; i < FStack.Count; ++i)
+                        f.Write(FIdentifiers.Count);
+                        for (int i = 0; i < FIdentifiers.Count; ++i)
                         {
                             // Written in reverse order of collection, newest identifier first.
-                            int x = FStack.Count - i - 1;
+                            int x = FIdentifiers.Count - i - 1;
                             // The prefix is the character count, a 32-bit int; in Windows-1251
                             // that equals the byte count that follows.
-                            f.Write(FStack[x].Length);
-                            var bytes = Encoding.GetEncoding(1251).GetBytes(FStack[x]);
+                            f.Write(FIdentifiers[x].Length);
+                            var bytes = Encoding.GetEncoding(1251).GetBytes(FIdentifiers[x]);
                             f.Write(bytes);
                         }
 
@@ -102,7 +102,7 @@ namespace Megalith.Tools.Hncl
                         }
                     }
 
-                    FCompiler.WriteReflectorData(fer);
+                    FCompiler.WriteReflectorData(hrefFile);
                 }
             }
         }
@@ -113,7 +113,7 @@ namespace Megalith.Tools.Hncl
             foreach (var a in r.Right)
             {
                 // Counts identifier terminals (terminal code 2) in the rule body; each one pushed
-                // a name onto Identy.
+                // a name onto Identifiers.
                 if (a.Typecode == 0 && a.Code == 2)
                     answer++;
             }
@@ -132,9 +132,9 @@ namespace Megalith.Tools.Hncl
             int id_count = CountIds(r);
             while (id_count > 0)
             {
-                // Identifiers are popped newest first, so FStack holds a rule's names in reverse
-                // source order.
-                FStack.Add(FCompiler.PopId());
+                // Identifiers are popped newest first, so FIdentifiers holds a rule's names in
+                // reverse source order.
+                FIdentifiers.Add(FCompiler.PopId());
                 id_count--;
             }
 
@@ -165,14 +165,14 @@ namespace Megalith.Tools.Hncl
                 case 8:
                     // Uses the most recently collected identifier as the alias name and the last
                     // selected type as its target.
-                    FCompiler.Register(FStack[FStack.Count - 1], selectedType);
+                    FCompiler.Register(FIdentifiers[FIdentifiers.Count - 1], selectedType);
                     break;
 
                 // Import
                 case 155:
                     // The last identifier collected names the module; its aliases are loaded from
                     // "<name>.href".
-                    var path = FStack.Last() + ".href";
+                    var path = FIdentifiers.Last() + ".href";
                     Console.WriteLine("[HNCL] importing {0}\n", path);
                     LoadReflectionFile(FReferencesRoot, FOutputRoot, path);
                     Console.WriteLine("Import completed");
