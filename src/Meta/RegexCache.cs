@@ -19,8 +19,7 @@ namespace Megalith.Meta {
 		}
 
 		public static bool Match(string expr, string data) {
-			var q = QueryExpression(expr);
-			return q.IsMatch(data);
+			return QueryExpression(expr).IsMatch(data);
 		}
 
 	}	

@@ -29,7 +29,7 @@ namespace Megalith.Tools.Hncl
         /// Terminal code 2 is the identifier slot; the lexer sets lex.param to 2 for identifiers,
         /// and CountIds looks for this code.
         /// </summary>
-        private const int cd_identifier = 2;   // identifier
+        public const int cd_identifier = 2;   // identifier
         private const int cd_charconst = 3;   // char const 
         private const int cd_intconst = 4;   // integer const
         private const int cd_floatconst = 5;   // float const
@@ -134,10 +134,9 @@ namespace Megalith.Tools.Hncl
             for (var i = 0; i < x; ++i)
             {
                 // One column per nonterminal; the column is the nonterminal code minus 1.
-                int count = ntermcnt;
                 List<int> row = new List<int>();
-                for (int j = 0; j < count; ++j)
-                    row.Add(-1);
+                for (int j = 0; j < ntermcnt; ++j)
+                    row.Add(gt_error);
                 goto_table.Add(row);
             }
         }
@@ -219,7 +218,7 @@ namespace Megalith.Tools.Hncl
                 if (magic[0] == b[0])
                 {
                     // block of terminals
-                    termcnt = (int)f.ReadInt16();
+                    termcnt = f.ReadInt16();
                     for (var i = 0; i < termcnt; ++i)
                     {
                         var s = Encoding.GetEncoding(1251).GetString(f.ReadBytes(f.ReadInt16()));
@@ -233,7 +232,7 @@ namespace Megalith.Tools.Hncl
                     {
                         // The nonterminal names are skipped; only their count is kept, for the
                         // goto width.
-                        f.ReadBytes((int)f.ReadInt16());
+                        f.ReadBytes(f.ReadInt16());
                     }
                     short cnt = f.ReadInt16();
                     // block of rules
@@ -241,10 +240,10 @@ namespace Megalith.Tools.Hncl
                     {
                         // The rule block is read only to move the reader to the tables; rules are
                         // taken from the second file through DigitalProcessor.
-                        var s = f.ReadInt16(); var z = f.ReadInt16();
+                        f.ReadInt16(); var z = f.ReadInt16();
                         for (var j = 0; j < z; ++j)
                         {
-                            var a = f.ReadInt16(); var c = f.ReadInt16();
+                            f.ReadInt16(); f.ReadInt16();
                         }
                     }
 
@@ -537,7 +536,7 @@ namespace Megalith.Tools.Hncl
                         while (counter < length && source[counter] != '\n' && source[counter] != '\0' && source[counter] != '\'') { s += source[counter]; counter++; }
                         counter++;
                         // typecode is left unchanged from the previous lexeme.
-                        lex.param = 2;
+                        lex.param = cd_identifier;
                         Identifiers.Push(((int)s[0]).ToString());
                         return;
 
@@ -634,7 +633,7 @@ namespace Megalith.Tools.Hncl
                         {
                             // Any word not in the terminal table is an identifier; its text is
                             // pushed for Compiler_FireRule to pop.
-                            lex.param = 2; Identifiers.Push(first.Trim());
+                            lex.param = cd_identifier; Identifiers.Push(first.Trim());
                         }
                         return;
                 }
@@ -674,8 +673,7 @@ namespace Megalith.Tools.Hncl
                         rp.Code = f;
                         SymbolStack.Push(rp);
 
-                        XActionCell item = action_table[back][f - 1];
-                        StateStack.Push(item.param);
+                        StateStack.Push(action_table[back][f - 1].param);
                         GetLexeme();
                         break;
 
@@ -697,14 +695,14 @@ namespace Megalith.Tools.Hncl
 
                             int back1 = StateStack.Peek();
                             XCoder x2 = new XCoder();
-                            // 1 marks a nonterminal (cd_nterm), matching DRule Typecode values.
-                            x2.Typecode = 1;
+                            // cd_nterm marks a nonterminal, matching DRule Typecode values.
+                            x2.Typecode = cd_nterm;
                             x2.Code = x.Left;
                             SymbolStack.Push(x2);
 
                             // The goto column is the nonterminal code minus 1; a -1 entry is
                             // pushed unchecked and causes a fault on the next lookup.
-                            int w = goto_table[back1][x2.Code - 1]; StateStack.Push(w);
+                            StateStack.Push(goto_table[back1][x2.Code - 1]);
                         }
                         else
                             return parse_grammarerror;
@@ -763,8 +761,7 @@ namespace Megalith.Tools.Hncl
                         rp.Code = f;
                         SymbolStack.Push(rp);
 
-                        XActionCell item = action_table[back][f - 1];
-                        StateStack.Push(item.param);
+                        StateStack.Push(action_table[back][f - 1].param);
                         GetLexeme();
                         break;
 
@@ -783,11 +780,11 @@ namespace Megalith.Tools.Hncl
 
                             int back1 = StateStack.Peek();
                             XCoder x2 = new XCoder();
-                            x2.Typecode = 1;
+                            x2.Typecode = cd_nterm;
                             x2.Code = x.Left;
                             SymbolStack.Push(x2);
 
-                            int w = goto_table[back1][x2.Code - 1]; StateStack.Push(w);
+                            StateStack.Push(goto_table[back1][x2.Code - 1]);
                         }
                         else
                             return parse_grammarerror;

@@ -112,9 +112,9 @@ namespace Megalith.Tools.Hncl
             int answer = 0;
             foreach (var a in r.Right)
             {
-                // Counts identifier terminals (terminal code 2) in the rule body; each one pushed
-                // a name onto Identifiers.
-                if (a.Typecode == 0 && a.Code == 2)
+                // Counts identifier terminals in the rule body; each one pushed a name onto
+                // Identifiers.
+                if (a.Typecode == Compiler.cd_term && a.Code == Compiler.cd_identifier)
                     answer++;
             }
             return answer;
